@@ -177,14 +177,24 @@ namespace IXVEVO.PrinterHealthMonitor
         private void WriteDiagonasticData()
         {
             LoggerUtil.LogEntry();
-
+            if (IsLogDumpingEnabled())
+            {
+                absolutefilename = PrintReportFileName;
+                File.WriteAllText(absolutefilename, DiagnosticsOutputBuffer);
+                LoggerUtil.LogInfo("Diagnostics report written to " + absolutefilename);
+            }
             LoggerUtil.LogExit();
         }
 
         private void WriteDiagonasticData(string printQueueName, List<PsdrTestResponse> responses)
         {
             LoggerUtil.LogEntry();
-
+            foreach (var response in responses)
+            {
+                string formattedString = GetFormattedStringForRunSingleTest(printQueueName, response);
+                Console.WriteLine(formattedString);
+                DiagnosticsOutputBuffer += formattedString;
+            }
             LoggerUtil.LogExit();
         }
 
@@ -850,7 +860,7 @@ namespace IXVEVO.PrinterHealthMonitor
                 hpSmartConfigInfo.psdrConfigSettings.telemetrySendingFrequency = GetTelemetrySendingFrequency(psdrMonitorConfigJson);
                 hpSmartConfigInfo.psdrConfigSettings.telemetryEnabledPrinterList = GetTelemetryEnabledPrintersList(psdrMonitorConfigJson);
 
-                LoggerUtil.LogInfoWithContext2("telemetrySendingSetting={telemetrySendingSetting}");
+                LoggerUtil.LogInfoWithContext2($"telemetrySendingSetting={telemetrySendingSetting}");
 
                 // Telemetry Sending Setting.
                 // DontSendTelemetry = 1, 
