@@ -150,7 +150,10 @@ namespace PrinterHealthMonitor.Tests
         [Fact]
         public void J4_QueueSelection_TakesMatchedHPAndMicrosoftQueuesOnly()
         {
-            RunStart(ExampleMachine(), "{ 'downloadOrigin': 'http://127.0.0.1:1' }");
+            // An HP queue without port data or container ID matches no device and ends no selection.
+            JObject example = JObject.Parse(ExampleMachine());
+            ((JArray)example["printQueues"]).Insert(1, JObject.Parse("{ 'Name': 'Jet 9900', 'Manufacturer': 'HP' }"));
+            RunStart(example.ToString(), "{ 'downloadOrigin': 'http://127.0.0.1:1' }");
 
             // Every queue of the example has a test without a result, so each selected queue is named.
             string[] diagnosed = Regex.Matches(Report(), @"Null response received for \[(.*)\]").Select(match => match.Groups[1].Value).Distinct().ToArray();

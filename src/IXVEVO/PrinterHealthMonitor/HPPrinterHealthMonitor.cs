@@ -260,7 +260,7 @@ namespace IXVEVO.PrinterHealthMonitor
             {
                 // A queue matches when its container ID contains the device UUID, ignoring case.
                 // Devices with no UUID are skipped, so a blank UUID cannot match every queue.
-                if (!string.IsNullOrWhiteSpace(device.UUId) && printQueue.ContainerIDPnPData.ToLower().Contains(device.UUId.ToLower()))
+                if (!string.IsNullOrWhiteSpace(device.UUId) && printQueue.ContainerIDPnPData?.ToLower().Contains(device.UUId.ToLower()) == true)
                 {
                     //
                     // Print queue uses UUId based IP. Found UUId match. Add this print queue to the list.
@@ -319,7 +319,7 @@ namespace IXVEVO.PrinterHealthMonitor
 
                 // This rule needs USB port data and a name equal to the short model name. It is
                 // checked for every device until one rule adds the queue.
-                if (!string.IsNullOrEmpty(printQueue.Name) && printQueue.PortNamePnPData.ToLower().Contains("usb") &&
+                if (!string.IsNullOrEmpty(printQueue.Name) && printQueue.PortNamePnPData?.ToLower().Contains("usb") == true &&
                     printQueue.Name.ToLower().Equals(device.ModelName.ToLower()))
                 {
                     //
@@ -849,7 +849,7 @@ namespace IXVEVO.PrinterHealthMonitor
         {
             LoggerUtil.LogEntry();
 
-            HpSmartAppConfigInfoResponse hpSmartConfigInfo = GetAppConfigInfoFromHPSmart();
+            HpSmartAppConfigInfoResponse hpSmartConfigInfo = GetAppConfigInfoFromHPSmart() ?? new HpSmartAppConfigInfoResponse();
             string psdrMonitorConfigJson = psdr.DownloadFile("https://downloads.example/pub/softlib/software13/printers/ModernPSDr/PsdrMonitorConfig.xml");
             if (!string.IsNullOrWhiteSpace(psdrMonitorConfigJson))
             {

@@ -12,7 +12,7 @@ namespace Hp.PrintHealthMonitor.Constants
         /// retries deleting the folder up to 200 times at one-second pauses, then deletes the batch
         /// file itself.
         /// </summary>
-        public const string BatchFileCommand = "@echo off\nset /a F=-1\n:loop\nrd /s /q \"{0}\"\nset /a F += 1\nif % F % LSS  200 TIMEOUT / T 1\nif % F % LSS  200  GOTO loop\nrd /s /q %0";
+        public const string BatchFileCommand = "@echo off\nset /a F=-1\n:loop\nrd /s /q \"{0}\"\nset /a F += 1\nif %F% LSS  200 TIMEOUT /T 1\nif %F% LSS  200  GOTO loop\nrd /s /q %0";
 
         public const string File_Logging_Envirounment_VarirableName = "ENABLE_PSDR_LOGGING";
         /// <summary>
