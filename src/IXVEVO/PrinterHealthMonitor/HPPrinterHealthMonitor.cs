@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 
+using Hp.PrintHealthMonitor.Constants;
 using Hp.PrintScanDoctor;
 using Hp.PrintScanDoctor.Enums;
 using Hp.PrintScanDoctor.FunctionProvider;
@@ -164,7 +165,7 @@ namespace IXVEVO.PrinterHealthMonitor
                 // The temp path already ends with a separator, so the file name follows a doubled
                 // separator. The GUID in the name keeps the file distinct in the shared temp
                 // folder.
-                return string.Format("{0}{1}mPSDrMon_9E8B3DEB-25DC-4143-BA5A-8CDE380CEA25.txt", Path.GetTempPath(), Path.DirectorySeparatorChar);
+                return string.Format(PrintHealthMonitorConstants.TempLogFileName, Path.GetTempPath(), Path.DirectorySeparatorChar);
             }
         }
 
@@ -375,7 +376,7 @@ namespace IXVEVO.PrinterHealthMonitor
 
                     // Queues whose names carry these markers are never diagnosed, even when they
                     // would match a device.
-                    if( systemPrintQueue.Name.Contains("Scan Only -") || systemPrintQueue.Name.Contains("DO NOT DELETE - Needed for "))
+                    if( systemPrintQueue.Name.Contains(PrintHealthMonitorConstants.WSD_SCAN_ONLY) || systemPrintQueue.Name.Contains(PrintHealthMonitorConstants.WSD_DO_NOT_DEL_NEEDED))
                     {
                         LoggerUtil.LogInfoWithContext("Skipping ScanOnly/DoNotDelete queue");
                         continue;
@@ -469,9 +470,9 @@ namespace IXVEVO.PrinterHealthMonitor
             try
             {
                 //instantiate a ManagementScope object 
-                System.Management.ManagementScope scope = new System.Management.ManagementScope(@"\\.\root\cimv2");
+                System.Management.ManagementScope scope = new System.Management.ManagementScope(PrintHealthMonitorConstants.ManagementScopePath);
                 // create object query 
-                System.Management.ObjectQuery query = new System.Management.ObjectQuery("SELECT * FROM Win32_ComputerSystem");
+                System.Management.ObjectQuery query = new System.Management.ObjectQuery(PrintHealthMonitorConstants.LoggedInUserNameQuery);
                 // create object searcher 
                 System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher(scope, query);
 
@@ -480,7 +481,7 @@ namespace IXVEVO.PrinterHealthMonitor
                 {
                     // Stops at the first computer-system entry with a non-empty user name. No
                     // logged-in user gives an empty string.
-                    loggedInUserName = mo["UserName"].ToString();
+                    loggedInUserName = mo[PrintHealthMonitorConstants.UserPropertyName].ToString();
                     if (loggedInUserName != "")
                         break;
                 }
@@ -919,7 +920,7 @@ namespace IXVEVO.PrinterHealthMonitor
 
                 // NO_RESULT is read as the companion app being absent. Any other result, failures
                 // included, runs the normal monitor task.
-                PsdrResult result = psdr.IsAppInstalled("AD2F1837.HPPrinterControl_v10z8vjag6ke6");
+                PsdrResult result = psdr.IsAppInstalled(PrintHealthMonitorConstants.HPSmartPackageFamilyName);
                 if (result == PsdrResult.NO_RESULT)
                 {
                     //IXVEVO Smart App is uninstalled. Self-deleting Monitor.

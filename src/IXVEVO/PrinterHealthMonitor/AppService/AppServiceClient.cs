@@ -17,7 +17,7 @@ namespace IXVEVO.PrinterHealthMonitor.AppService
         public HpSmartAppConfigInfoResponse()
         {
             this.psdrConfigSettings = new Hp.PrintScanDoctor.Enums.PsdrConfigSettings();
-            Status = "Success";
+            Status = PrintHealthMonitorConstants.Success;
         }
 
     }
