@@ -90,7 +90,6 @@ namespace IXVEVO.PrinterHealthMonitor
         {
             string formattedString = "";
             string detectedProblemsListAll = "";
-            string diagnoseMessage = "";
             string fixAttemptedActionList = "";
 
             // A null response gives a one-line note instead of the full block, so the report still
@@ -588,14 +587,13 @@ namespace IXVEVO.PrinterHealthMonitor
             if (!string.IsNullOrWhiteSpace(ipAddress))
             {
                 ipAddress = ipAddress.Trim();
-                System.Net.IPAddress address = System.Net.IPAddress.None;
                 string[] IPArray = ipAddress.Split('.');
                 // Exactly three dots, or any colon, is needed before parsing. This keeps
                 // IPAddress.TryParse from accepting short forms such as "10.1" or a bare integer.
                 // IsIpV4Address is set only when the dotted form also parses.
                 if (IPArray.Length == 4 || ipAddress.Contains(":"))
                 {
-                    isValidIPAddress = IPAddress.TryParse(ipAddress, out address);
+                    isValidIPAddress = IPAddress.TryParse(ipAddress, out _);
 
                     if (isValidIPAddress == true && IPArray.Length == 4)
                     {
@@ -672,7 +670,7 @@ namespace IXVEVO.PrinterHealthMonitor
                         LoggerUtil.LogInfo("Found UUId match for targetPrinterUuid. Online printer: [" + onlinePrinter.ModelName + "][" + onlinePrinter.IpAddress + "][" + onlinePrinter.UUId + "]");
                         onlinePrinterIpAddress = onlinePrinter.IpAddress;
 
-                        bool IsOnlinePrinterIpV4 = false; ;
+                        bool IsOnlinePrinterIpV4 = false;
                         ValidateIPAddress(onlinePrinterIpAddress, ref IsOnlinePrinterIpV4);
                         LoggerUtil.LogInfo("IsOnlinePrinterIpAddressV4 [" + IsOnlinePrinterIpV4 + "]");
 

@@ -1,5 +1,3 @@
-using System.Security.Policy;
-
 namespace Hp.PrintHealthMonitor.Constants
 {
     internal static class PrintHealthMonitorConstants

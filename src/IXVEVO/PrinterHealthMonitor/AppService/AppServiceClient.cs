@@ -45,18 +45,17 @@ namespace IXVEVO.PrinterHealthMonitor.AppService
                 if (connectionStatus != AppServiceConnectionStatus.Success)
                 {
                     hPSmartAPPConfigInfoResponse.Status = connectionStatus.ToString();
-                    return await Task.FromResult(hPSmartAPPConfigInfoResponse);
+                    return hPSmartAPPConfigInfoResponse;
                 }
 
                 var request = new ValueSet();
                 request.Add(PrintHealthMonitorConstants.Command, PrintHealthMonitorConstants.CommandParameter);
-                AppServiceResponse response = null;
-                response = await connection.SendMessageAsync(request);
+                AppServiceResponse response = await connection.SendMessageAsync(request);
                 if (response != null)
                 {
                     // Only the text "true", in any letter case, gives true; any other value gives
                     // false.
-                    hPSmartAPPConfigInfoResponse.psdrConfigSettings.userOptInValue = response.Message["userOptInValue"].ToString().ToLower().Equals("true") ? true :false;                   
+                    hPSmartAPPConfigInfoResponse.psdrConfigSettings.userOptInValue = response.Message["userOptInValue"].ToString().ToLower().Equals("true");
                     hPSmartAPPConfigInfoResponse.psdrConfigSettings.hpSmartAppDeployedUUID = response.Message?["hpSmartAppDeployedUUID"].ToString();
                     hPSmartAPPConfigInfoResponse.psdrConfigSettings.hpSmartInstalledVersion = response.Message?["hpSmartVersion"].ToString();
                     // Spaces are stripped before parsing, so a value sent as two words must match
@@ -71,7 +70,7 @@ namespace IXVEVO.PrinterHealthMonitor.AppService
                 hPSmartAPPConfigInfoResponse.Status = PrintHealthMonitorConstants.Failure;
             }
             _ = Hp.PrintScanDoctor.Shared.Utils.LoggerUtil.LogExit($"OptInChoice = {hPSmartAPPConfigInfoResponse.psdrConfigSettings.userOptInValue}, AppDeployedUuid = {hPSmartAPPConfigInfoResponse.psdrConfigSettings.hpSmartAppDeployedUUID}, HPSmartInstalledVersion = {hPSmartAPPConfigInfoResponse.psdrConfigSettings.hpSmartInstalledVersion}, HPSmartAppStackType = {hPSmartAPPConfigInfoResponse.psdrConfigSettings.hpSmartAppStackType}");
-            return await Task.FromResult(hPSmartAPPConfigInfoResponse);
+            return hPSmartAPPConfigInfoResponse;
         }
 
         private static void Connection_ServiceClosed(AppServiceConnection sender, AppServiceClosedEventArgs args)
