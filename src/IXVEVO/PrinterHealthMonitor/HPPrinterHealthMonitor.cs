@@ -754,7 +754,7 @@ namespace IXVEVO.PrinterHealthMonitor
             LoggerUtil.LogEntry();
             string targetPrinterUuid = null;
             string targetPrinterIpAddress = null;
-            bool IsTargetPrinterAddressIpV6 = false;
+            bool IsTargetPrinterAddressIpV4 = false;
 
             GetRqueueTargetPrinterIpAndUuid(ref targetPrinterUuid, ref targetPrinterIpAddress);
 
@@ -765,19 +765,18 @@ namespace IXVEVO.PrinterHealthMonitor
                 return;
             }
 
-            // The ref flag is set true only for a dotted four-part address, so
-            // IsTargetPrinterAddressIpV6 holds true when the stored target address is IPv4. It is
-            // passed on as the IPv4 flag of the match step.
-            if (ValidateIPAddress(targetPrinterIpAddress, ref IsTargetPrinterAddressIpV6) == false)
+            // The ref flag is set true only for a dotted four-part address, that is when the stored
+            // target address is IPv4. It is passed on as the IPv4 flag of the match step.
+            if (ValidateIPAddress(targetPrinterIpAddress, ref IsTargetPrinterAddressIpV4) == false)
             {
                 LoggerUtil.LogInfo("Invalid ip addresss");
                 return;
             }
-            LoggerUtil.LogInfo("IstargetPrinterAddressIpV4 [" + IsTargetPrinterAddressIpV6 + "]");
+            LoggerUtil.LogInfo("IstargetPrinterAddressIpV4 [" + IsTargetPrinterAddressIpV4 + "]");
 
             // Writes back only when the match step changed the address. An unchanged queue gets no
             // SetUPB call, and the UUID is written back as read.
-            if (PerformRqueueTargetPrinterUuidAndIpMatch(ref targetPrinterUuid, ref targetPrinterIpAddress, IsTargetPrinterAddressIpV6))
+            if (PerformRqueueTargetPrinterUuidAndIpMatch(ref targetPrinterUuid, ref targetPrinterIpAddress, IsTargetPrinterAddressIpV4))
             {
                 SetRqueueTargetPrinterIpAndUuid(targetPrinterUuid, targetPrinterIpAddress);
             }
