@@ -102,7 +102,7 @@ namespace PrinterHealthMonitor.Tests
         }
 
         [Fact]
-        public void J1_ServiceNotRunning_DoesNothingElse()
+        public void ServiceNotRunning_DoesNothingElse()
         {
             JObject machine = RunStart("{ 'psdrServiceRunning': false, 'installedApps': [] }");
 
@@ -112,7 +112,7 @@ namespace PrinterHealthMonitor.Tests
         }
 
         [Fact]
-        public void J2_DownloadedConfig_ReachesInitializeAndScheduledTask()
+        public void DownloadedConfig_ReachesInitializeAndScheduledTask()
         {
             string origin = Serve("{ 'telemetrySendingSetting': 1, 'telemetrySendingFrequency': 24, 'telemetryEnabledPrintersList': [ 'Jet 4100' ], 'taskList': [ { 'taskName': 'Monitor' } ] }");
 
@@ -125,7 +125,7 @@ namespace PrinterHealthMonitor.Tests
         }
 
         [Fact]
-        public void J2_J3_WithoutDownload_CompanionAppSettingsReachInitializeWithDefaultFrequency()
+        public void WithoutDownload_CompanionAppSettingsReachInitializeWithDefaultFrequency()
         {
             JObject settings = (JObject)RunStart()["settings"];
 
@@ -137,7 +137,7 @@ namespace PrinterHealthMonitor.Tests
         }
 
         [Fact]
-        public async Task J3_CompanionAppAbsent_GivesAppNotInstalledAndDefaultSettings()
+        public async Task CompanionAppAbsent_GivesAppNotInstalledAndDefaultSettings()
         {
             // No machine file is written: the machine has no app service.
             HpSmartAppConfigInfoResponse response = await AppServiceClient.FetchAppConfigInfoFromHPSmart();
@@ -148,7 +148,7 @@ namespace PrinterHealthMonitor.Tests
         }
 
         [Fact]
-        public void J4_QueueSelection_TakesMatchedHPAndMicrosoftQueuesOnly()
+        public void QueueSelection_TakesMatchedHPAndMicrosoftQueuesOnly()
         {
             // An HP queue without port data or container ID matches no device and ends no selection.
             JObject example = JObject.Parse(ExampleMachine());
@@ -161,7 +161,7 @@ namespace PrinterHealthMonitor.Tests
         }
 
         [Fact]
-        public void J5_Diagnostics_ReportHoldsEveryTestOfEachQueue()
+        public void Diagnostics_ReportHoldsEveryTestOfEachQueue()
         {
             RunStart(@"{
                 'printQueues': [ { 'Name': 'Queue A', 'Manufacturer': 'HP', 'IsRoamQueue': true }, { 'Name': 'Queue B', 'Manufacturer': 'HP', 'IsRoamQueue': true } ],
@@ -182,7 +182,7 @@ namespace PrinterHealthMonitor.Tests
         [Theory]
         [InlineData("127.0.0.99", "127.0.0.11")]   // IPv4 target, printer found over IPv6: its IPv4 address is asked over LEDM and written
         [InlineData(" 127.0.0.11 ", " 127.0.0.11 ")] // unchanged address: no SetUPB, so the stored text stays untrimmed
-        public void J6_RQueueTarget_IsWrittenOnlyWhenTheAddressChanged(string storedAddress, string expectedAddress)
+        public void RQueueTarget_IsWrittenOnlyWhenTheAddressChanged(string storedAddress, string expectedAddress)
         {
             JObject machine = RunStart(ExampleMachine(), $"{{ 'downloadOrigin': 'http://127.0.0.1:1', 'upb': {{ 'IXVEVO Smart Printing': {{ 'JobLocalNW_Device_IPAddress': '{storedAddress}' }} }} }}");
 
@@ -193,13 +193,13 @@ namespace PrinterHealthMonitor.Tests
         [InlineData("{ 'userType': 'STANDARD', 'printQueues': [ { 'Name': 'IXVEVO Smart Printing', 'Manufacturer': 'Microsoft', 'IsRoamQueue': true } ] }", "upgraded")]
         [InlineData("{ 'userType': 'HPPLUS' }", "installed")]
         [InlineData("{ 'userType': 'STANDARD' }", null)]
-        public void J7_SmartDriver_UpgradedWithRoamQueueElseInstalledForPlusUserOnly(string machinePart, string expectedDriver)
+        public void SmartDriver_UpgradedWithRoamQueueElseInstalledForPlusUserOnly(string machinePart, string expectedDriver)
         {
             Assert.Equal(expectedDriver, (string)RunStart(machinePart)["smartDriver"]);
         }
 
         [Fact]
-        public void J8_CompanionAppNotInstalled_RemovesTheMonitorAndExitsWithZero()
+        public void CompanionAppNotInstalled_RemovesTheMonitorAndExitsWithZero()
         {
             WriteMachine("{ 'installedApps': [] }");
             ProcessStartInfo start = new ProcessStartInfo("dotnet", typeof(HPPrinterHealthMonitor).Assembly.Location) { RedirectStandardOutput = true };
